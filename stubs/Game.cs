@@ -273,7 +273,7 @@ public static class GameStartup
         ("Item Melee Frying Pan", "Frying Pan", SemiFunc.itemType.melee, 4, false)
     ];
 
-    /// <summary>Makes the managers, the content, $100K of team money and one player (singleplayer).</summary>
+    /// <summary>Makes the managers, the content, $300K of team money and one player (singleplayer).</summary>
     public static void Boot()
     {
         var managers = new GameObject("Managers");
@@ -284,7 +284,7 @@ public static class GameStartup
         GameDirector.instance = managers.AddComponent<GameDirector>();
         RunManager.instance = managers.AddComponent<RunManager>();
         AudioScare.instance = managers.AddComponent<AudioScare>();
-        SemiFunc.StatSetRunCurrency(100);
+        SemiFunc.StatSetRunCurrency(300);
 
         foreach (var (name, display, type, price, inShop) in VanillaItems)
         {
