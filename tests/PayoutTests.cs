@@ -28,6 +28,8 @@ public class PayoutTests : HostTest
     {
         UpgradeDropConfig.SetWheelPriceMultiplier(3);
         Level();
+        // Switched on after the level started, so it counts from the next level.
+        UpgradeDropConfig.SetScaleWheelPrice(true);
 
         Spin("Cash");
         Assert.Equal(300 - 5 + 10, Money);

@@ -17,7 +17,8 @@ public class UpgradeDropTests : HostTest
     {
         AllowOnly("Death Head Battery");
 
-        Spin("Upgrade", times: 3);
+        Spin("Upgrade", times: 2);
+        Outcome("Upgrade");
 
         Assert.Equal(3, StatsManager.instance.playerUpgradeDeathHeadBattery[Player(1).steamID]);
         Assert.Equal(3, Count("Death Head Battery\n"));
