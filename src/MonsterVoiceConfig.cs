@@ -44,10 +44,10 @@ internal static class MonsterVoiceConfig
 
     internal static string GetLine(string monsterName)
     {
-        // Blank names and names holding these characters get the default line, so such names never
-        // reach Bind as a key.
-        if (string.IsNullOrWhiteSpace(monsterName)
-            || monsterName.IndexOfAny(['=', '\r', '\n', '\t', '[', ']']) >= 0)
+        // Blank names, names with surrounding whitespace and names holding these characters get the
+        // default line, so such names never reach Bind as a key.
+        if (string.IsNullOrWhiteSpace(monsterName) || monsterName != monsterName.Trim()
+            || monsterName.IndexOfAny(['=', '\r', '\n', '\t', '[', ']', '\\', '"', '\'']) >= 0)
         {
             return DefaultLine;
         }

@@ -147,6 +147,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            // Like the host, a key holding these characters or surrounding whitespace is refused.
+            if (key.IndexOfAny(['=', '\n', '\t', '\\', '"', '\'', '[', ']']) >= 0 || key != key.Trim())
+                throw new ArgumentException($"Cannot use {key} as a config key.", nameof(key));
             var definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out ConfigEntryBase bound)) return (ConfigEntry<T>)bound;
 

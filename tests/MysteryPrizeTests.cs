@@ -69,6 +69,8 @@ public class MysteryPrizeTests : HostTest
         Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine("Pony"));
         Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine(""));
         Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine("Mentalist]"));
+        Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine("Pony's Ghost"));
+        Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine(" Pony"));
         Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine("New Monster"));
         Set("Monster Voice Lines", "New Monster", "Boo");
         Assert.Equal("Something is coming", MonsterVoiceConfig.GetLine("New Monster"));
