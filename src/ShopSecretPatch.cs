@@ -151,8 +151,7 @@ internal static class ShopSecretPlacementPatch
     }
 
     /// <summary>
-    /// Returns inactive tiles whose only active orthogonal neighbour is a Normal tile. Here
-    /// `socket` holds that neighbour, not the tile that is returned.
+    /// Returns inactive tiles whose only active orthogonal neighbour is a Normal tile.
     /// </summary>
     private static List<LevelGenerator.Tile> FindDeadEndSockets(LevelGenerator.Tile[,] grid)
     {
@@ -164,7 +163,7 @@ internal static class ShopSecretPlacementPatch
                 if (grid[x, y].active)
                     continue;
 
-                LevelGenerator.Tile socket = null;
+                LevelGenerator.Tile neighbour = null;
                 foreach (var (dx, dy) in Directions)
                 {
                     var nx = x + dx;
@@ -172,15 +171,15 @@ internal static class ShopSecretPlacementPatch
                     if (nx < 0 || ny < 0 || nx >= grid.GetLength(0) || ny >= grid.GetLength(1) || !grid[nx, ny].active)
                         continue;
                     // A second active neighbour, or one that is not Normal, rules the tile out.
-                    if (socket != null || grid[nx, ny].type != Module.Type.Normal)
+                    if (neighbour != null || grid[nx, ny].type != Module.Type.Normal)
                     {
-                        socket = null;
+                        neighbour = null;
                         break;
                     }
-                    socket = grid[nx, ny];
+                    neighbour = grid[nx, ny];
                 }
 
-                if (socket != null)
+                if (neighbour != null)
                     result.Add(grid[x, y]);
             }
         }
