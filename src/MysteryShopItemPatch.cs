@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace repo_gambling_configure_obbetra
 {
-    [HarmonyPatch(typeof(global::REPOGambling.EnvironmentPlacementPatch), "AwardRandomShopItem")]
+    [HarmonyPatch(typeof(REPOGambling.EnvironmentPlacementPatch), "AwardRandomShopItem")]
     internal static class MysteryShopItemPatch
     {
         private static readonly AccessTools.FieldRef<ItemAttributes, bool> IsShopItem = AccessTools.FieldRefAccess<ItemAttributes, bool>("shopItem");
