@@ -5,10 +5,10 @@ namespace RepoGamblingConfigure.Tests;
 
 public class UpgradeDropTests : HostTest
 {
-    private static void AllowOnly(string label)
+    private static void AllowOnly(params string[] labels)
     {
         for (int i = 0; i < UpgradeDropConfig.Upgrades.Count; i++)
-            UpgradeDropConfig.SetAllowed(i, UpgradeDropConfig.Upgrades[i].Label == label);
+            UpgradeDropConfig.SetAllowed(i, labels.Contains(UpgradeDropConfig.Upgrades[i].Label));
         Level();
     }
 
@@ -51,7 +51,7 @@ public class UpgradeDropTests : HostTest
     [Fact]
     public void UpgradePrize_KeepsREPOGamblingsRollWhenNothingIsAllowed()
     {
-        AllowOnly("none");
+        AllowOnly();
 
         Spin("Upgrade");
 
@@ -61,9 +61,7 @@ public class UpgradeDropTests : HostTest
     [Fact]
     public void UpgradePrize_SkipsUpgradesAPlayerHasNoUseFor()
     {
-        for (int i = 0; i < UpgradeDropConfig.Upgrades.Count; i++)
-            UpgradeDropConfig.SetAllowed(i, UpgradeDropConfig.Upgrades[i].Label is "Health" or "Map Player Count" or "Grab Range");
-        Level();
+        AllowOnly("Health", "Map Player Count", "Grab Range");
         string id = Player(1).steamID;
         StatsManager.instance.playerUpgradeMapPlayerCount[id] = 1;
         StatsManager.instance.playerUpgradeRange[id] = 10;
